@@ -79,7 +79,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
                 res += $@",
                         ""discounts"": [
                             {{
-                                ""amount"": {article.Discount},
+                                ""amount"": {article.Discount * 100M},
                                 ""percentage"": ""{article.DiscountPercent}"",
                                 ""description"": ""{article.DiscountTitle}""
                             }}
@@ -117,10 +117,9 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
                 throw new Exception("Cannot convert transaction payment because of unknown payment type.");
             }
 
-            // Seconds since 1970 from the unconverted local time, so no time-zone offset is
-            // applied; 0 when there is no EFT time.
+            // Seconds since 1970 UTC from the local EFT time; 0 when there is no EFT time.
             var unixTimestamp = payment.EftTrxDateTime.HasValue ?
-                (payment.EftTrxDateTime.Value - new DateTime(1970, 1, 1)).TotalSeconds : 0;
+                (payment.EftTrxDateTime.Value.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds : 0;
 
             var dateTimeKind = payment.EftTrxDateTime.HasValue ?
                 DateTime.SpecifyKind(payment.EftTrxDateTime.Value, DateTimeKind.Local) : (DateTime?)null;

@@ -17,7 +17,7 @@ namespace ReceiptHeroServer
         {
             var app = WebApplication.CreateBuilder(args).Build();
             var apiKey = app.Configuration["ApiKey"];
-            app.MapPost("/receipts", async (HttpRequest request) => await Receive(request, apiKey));
+            app.MapPost("/receipts", (HttpRequest request) => Receive(request, apiKey));
             app.Run();
         }
 

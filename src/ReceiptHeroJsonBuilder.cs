@@ -25,7 +25,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
             // Total VAT is the gross amount minus the summed net prices, e.g. 1250 - 1050 = 200,
             // so any difference between Amount and the article prices lands in VAT.
             var totalVAT = transaction.Amount * 100M - totalNet;
-            return $@"
+            return FormattableString.Invariant($@"
             {{
                 ""merchant"": {{
                     ""name"": ""{ContextIdentity.Current.Config.CompanyDetails.Name.EscapeJson()}"",
@@ -49,14 +49,14 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
                 ""totalVATAmount"": {totalVAT},
                 ""totalPriceExcVAT"": {totalNet},
                 ""totalPriceIncVAT"": {transaction.Amount * 100M}
-            }}";
+            }}");
         }
 
         private string FromTransactionArticle(ITransactionArticle article)
         {
             // The closing brace is added at the end so the optional discounts array can be
             // appended first.
-            var res = $@"
+            var res = FormattableString.Invariant($@"
                     {{
                         ""name"": ""{article.Title.EscapeJson()}"",
                         ""quantity"": ""{article.Quantity}"",
@@ -73,17 +73,17 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
                                 ""totalAmountExcVAT"": {article.NetPrice * 100M},
                                 ""totalAmountIncVAT"": {article.Price * 100M}
                             }}
-                        ]";
+                        ]");
             if (article.Discount > 0M)
             {
-                res += $@",
+                res += FormattableString.Invariant($@",
                         ""discounts"": [
                             {{
                                 ""amount"": {article.Discount * 100M},
                                 ""percentage"": ""{article.DiscountPercent}"",
                                 ""description"": ""{article.DiscountTitle}""
                             }}
-                        ]";
+                        ]");
             }
             res += @"
                     }";
@@ -95,13 +95,13 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
             var totalGross = transactionArticles.Sum(x => x.Price) * 100M;
             var totalNet = transactionArticles.Sum(x => x.NetPrice) * 100M;
             var totalVAT = totalGross - totalNet;
-            return $@"
+            return FormattableString.Invariant($@"
                     {{
                         ""VATRate"": ""{vatRate * 100M}"",
                         ""totalVATAmount"": {totalVAT},
                         ""totalAmountExcVAT"": {totalNet},
                         ""totalAmountIncVAT"": {totalGross}
-                    }}";
+                    }}");
         }
 
         private string FromTransactionPayment(ITransactionPayment payment)
@@ -124,7 +124,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
             var dateTimeKind = payment.EftTrxDateTime.HasValue ?
                 DateTime.SpecifyKind(payment.EftTrxDateTime.Value, DateTimeKind.Local) : (DateTime?)null;
 
-            return $@"
+            return FormattableString.Invariant($@"
                     {{
                         ""type"": ""{(!paymentType.IsCash ? (paymentType.PaymentProcessing == (byte)ePaymentProcessing.Card ? "CARD" : "LOYALTY") : "CASH")}"",
                         ""amount"": {payment.Amount * payment.ExchangeRate * 100M},
@@ -138,7 +138,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
                             ""authorizationCode"": ""{payment.EftAuthNumber}"",
                             ""handedAmount"": {payment.Amount * payment.ExchangeRate * 100M}
                         }}
-                    }}";
+                    }}");
         }
     }
 }

@@ -5,6 +5,7 @@ using Zalrotor.Pos.Extension.ReceiptHero;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -109,7 +110,11 @@ namespace ReceiptHero.Tests
         public void PostsAQualifyingSaleAndTagsItWithANewStatusCode()
         {
             var sale = Sale(2, EftTime);
+            // On a host whose culture writes decimals with a comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             Finish(sale, new TransactionStatusCode { Id = 4, Title_de = "Storniert" });
+            CultureInfo.CurrentCulture = culture;
 
             var post = Assert.Single(_posts);
             Assert.Equal("Token " + ApiKey, post.Key);

@@ -81,7 +81,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
                             {{
                                 ""amount"": {article.Discount * 100M},
                                 ""percentage"": ""{article.DiscountPercent}"",
-                                ""description"": ""{article.DiscountTitle}""
+                                ""description"": ""{article.DiscountTitle.EscapeJson()}""
                             }}
                         ]");
             }

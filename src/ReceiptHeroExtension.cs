@@ -199,7 +199,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
             }
             catch (Exception e)
             {
-                _log.LogInfo($"Error Submitting transaction {transaction.Id} to ReceiptHero.", e);
+                _log.LogError($"Error Submitting transaction {transaction.Id} to ReceiptHero.", e);
             }
         }
 

@@ -64,14 +64,14 @@ namespace Zalrotor.Core
             Write("INFO", message);
         }
 
-        public void LogInfo(string message, Exception exception)
-        {
-            Write("INFO", $"{message} {exception.Message}");
-        }
-
         public void LogError(string message)
         {
             Write("ERROR", message);
+        }
+
+        public void LogError(string message, Exception exception)
+        {
+            Write("ERROR", $"{message} {exception.Message}");
         }
 
         private void Write(string level, string message)

@@ -121,7 +121,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
             var unixTimestamp = payment.EftTrxDateTime.HasValue ?
                 (payment.EftTrxDateTime.Value.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds : 0;
 
-            var dateTimeKind = payment.EftTrxDateTime.HasValue ?
+            var localEftTrxDateTime = payment.EftTrxDateTime.HasValue ?
                 DateTime.SpecifyKind(payment.EftTrxDateTime.Value, DateTimeKind.Local) : (DateTime?)null;
 
             return FormattableString.Invariant($@"
@@ -131,7 +131,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
                         ""attributes"": {{
                             ""cardType"": ""{payment.EftCardType}"",
                             ""maskedPAN"": ""{payment.EftCardNumber}"",
-                            ""timeStamp"": ""{dateTimeKind:O}"",
+                            ""timeStamp"": ""{localEftTrxDateTime:O}"",
                             ""terminalId"": ""{payment.EftTerminalId}"",
                             ""unixTimeStamp"": {unixTimestamp},
                             ""referenceNumber"": ""{payment.EftTrxRef}"",

@@ -119,7 +119,7 @@ namespace Zalrotor.Pos.Extension.ReceiptHero
 
             // Seconds since 1970 UTC from the local EFT time; 0 when there is no EFT time.
             var unixTimestamp = payment.EftTrxDateTime.HasValue ?
-                (payment.EftTrxDateTime.Value.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds : 0;
+                (payment.EftTrxDateTime.Value.ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds : 0;
 
             var localEftTrxDateTime = payment.EftTrxDateTime.HasValue ?
                 DateTime.SpecifyKind(payment.EftTrxDateTime.Value, DateTimeKind.Local) : (DateTime?)null;
